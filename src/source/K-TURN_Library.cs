@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 
 using Crestron.SimplSharp;
-using Crestron.SimplSharpPro.DeviceSupport;
-using Crestron.SimplSharp.CrestronSockets;
-using Crestron.SimplSharp.CrestronWebSocketClient;
 
 using Newtonsoft.Json;
 
