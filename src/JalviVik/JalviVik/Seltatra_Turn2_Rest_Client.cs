@@ -159,7 +159,7 @@ namespace JalviVik
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mPostClientRequest.KeepAlive = false;
                 mPostClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
-                mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}})", aBody, aValue);
+                mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}}", aBody, aValue);
             }
 
             catch (Exception e)
@@ -596,7 +596,7 @@ namespace JalviVik
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mPostClientRequest.KeepAlive = false;
                 mPostClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
-                mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}})", aBody, aValue);
+                mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}}", aBody, aValue);
             }
 
             catch (Exception e)
