@@ -114,10 +114,10 @@ namespace Seltatra.Turn2
             {
                 aResponse.ContentType = "text/event-stream";
                 aResponse.SendChunked = true;
-                Write(aResponse.OutputStream, path == mStateEvents ? "event: ready\ndata: {}\n\n" : "\n");
                 lock (mStreams)
                 {
                     mStreams[path].Add(aResponse.OutputStream);
+                    Write(aResponse.OutputStream, path == mStateEvents ? "event: ready\ndata: {}\n\n" : "\n");
                 }
             }
             else if (path == mApi + "channels/" && aRequest.HttpMethod == "GET")
