@@ -13,6 +13,7 @@ namespace JalviVik.Example
         /// Pause before a stream that has ended is begun again
         /// </summary>
         private const int mRestartPause = 3000;
+        private const string mUsage = "commands: send <channel> <body> <value> | post <channel> <action> <body> <value> | inc <channel> | dec <channel> | incdec <channel> <value> | sync | celcius | quit";
 
         public static void Main(string[] aArgs)
         {
@@ -25,28 +26,37 @@ namespace JalviVik.Example
             client.BeginFahrenheitStreaming();
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                try
+                Command(client, line);
+            }
+        }
+
+        /// <summary>
+        /// Turns one typed command into the client's call
+        /// </summary>
+        /// <param name="aClient">Client to call</param>
+        /// <param name="aLine">Command and its arguments</param>
+        public static void Command(Seltatra_Turn2_Rest_Client aClient, string aLine)
+        {
+            string[] words = aLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                switch (words[0])
                 {
-                    switch (words[0])
-                    {
-                        case "send": client.SendData(words[3], words[1], words[2]); break;
-                        case "post": client.PostData(words[2], words[1], words[3], words[4]); break;
-                        case "inc": client.Increment(words[1]); break;
-                        case "dec": client.Decrement(words[1]); break;
-                        case "incdec": client.IncDec(words[1], words[2]); break;
-                        case "sync": client.SyncDevice(); break;
-                        case "celcius": client.GetCelcius(); break;
-                        case "quit": return;
-                        default: throw new IndexOutOfRangeException();
-                    }
+                    case "send": aClient.SendData(words[3], words[1], words[2]); break;
+                    case "post": aClient.PostData(words[2], words[1], words[3], words[4]); break;
+                    case "inc": aClient.Increment(words[1]); break;
+                    case "dec": aClient.Decrement(words[1]); break;
+                    case "incdec": aClient.IncDec(words[1], words[2]); break;
+                    case "sync": aClient.SyncDevice(); break;
+                    case "celcius": aClient.GetCelcius(); break;
+                    default: Console.WriteLine(mUsage); break;
                 }
-                catch (IndexOutOfRangeException)
-                {
-                    Console.WriteLine("commands: send <channel> <body> <value> | post <channel> <action> <body> <value> | inc <channel> | dec <channel> | incdec <channel> <value> | sync | celcius | quit");
-                }
+            }
+            catch (IndexOutOfRangeException)
+            {
+                Console.WriteLine(mUsage);
             }
         }
 

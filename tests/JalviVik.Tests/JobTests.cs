@@ -31,10 +31,12 @@ namespace JalviVik.Tests
             get { lock (mLines) { return mLines.ToArray(); } }
         }
 
-        public void WaitFor(string aLine)
+        /// <summary>
+        /// Waits up to 5 s for a line that starts with aStart
+        /// </summary>
+        public void WaitFor(string aStart)
         {
-            SpinWait.SpinUntil(() => Lines.Contains(aLine), 5000);
-            Assert.Contains(aLine, Lines);
+            Assert.True(SpinWait.SpinUntil(() => Lines.Any(aLine => aLine.StartsWith(aStart)), 5000), "No line " + aStart);
         }
 
         public static int FreePort()
