@@ -1,8 +1,4 @@
-using System.Security.Cryptography;
-
 using Crestron.SimplSharp;
-
-using Newtonsoft.Json;
 
 namespace JalviVik
 {

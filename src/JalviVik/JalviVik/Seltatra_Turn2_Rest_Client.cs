@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net.Http;
 using Newtonsoft.Json;
