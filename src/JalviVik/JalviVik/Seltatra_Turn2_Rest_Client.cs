@@ -8,20 +8,20 @@ namespace JalviVik
     public class Seltatra_Turn2_Rest_Client
     {
         #region Privates
-        private Crestron.SimplSharp.Net.Http.HttpClient mHttpClient;
-        private Crestron.SimplSharp.Net.Http.HttpClientRequest mHttpClientRequest;
+        private HttpClient mHttpClient;
+        private HttpClientRequest mHttpClientRequest;
 
-        private Crestron.SimplSharp.Net.Http.HttpClient mCelciusHttpClient;
-        private Crestron.SimplSharp.Net.Http.HttpClientRequest mCelciusHttpClientRequest;
+        private HttpClient mCelciusHttpClient;
+        private HttpClientRequest mCelciusHttpClientRequest;
 
-        private Crestron.SimplSharp.Net.Http.HttpClient mFahrenheitHttpClient;
-        private Crestron.SimplSharp.Net.Http.HttpClientRequest mFahrenheitHttpClientRequest;
+        private HttpClient mFahrenheitHttpClient;
+        private HttpClientRequest mFahrenheitHttpClientRequest;
 
-        private Crestron.SimplSharp.Net.Http.HttpClient mPostClient;
-        private Crestron.SimplSharp.Net.Http.HttpClientRequest mPostClientRequest;
+        private HttpClient mPostClient;
+        private HttpClientRequest mPostClientRequest;
 
-        private Crestron.SimplSharp.Net.Http.HttpClient mCelciusGetClient;
-        private Crestron.SimplSharp.Net.Http.HttpClientRequest mCelciusGetClientRequest;
+        private HttpClient mCelciusGetClient;
+        private HttpClientRequest mCelciusGetClientRequest;
 
         private string mIPAddress = "";
         private int mIPPort = 0;
@@ -35,7 +35,7 @@ namespace JalviVik
         private int mCelciusSem = 0;
         private int mFahrenheitSem = 0;
 
-        private Crestron.SimplSharp.CTimer mFahrenheitDelay;
+        private CTimer mFahrenheitDelay;
         private string mFahrenheitEvent;
         private string mFahrenheitData;
         #endregion
@@ -157,7 +157,7 @@ namespace JalviVik
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Sender-Id", mSenderID));
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mPostClientRequest.KeepAlive = false;
-                mPostClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
+                mPostClientRequest.ContentSource = ContentSource.ContentString;
                 mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}}", aBody, aValue);
             }
 
@@ -265,7 +265,7 @@ namespace JalviVik
                 mHttpClientRequest.RequestType = RequestType.Get;
                 mHttpClientRequest.Header.AddHeader(new HttpHeader("Accept", "text/event-stream"));
                 mHttpClientRequest.KeepAlive = true;
-                mHttpClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentStream;
+                mHttpClientRequest.ContentSource = ContentSource.ContentStream;
                 mHttpClientRequest.ContentString = string.Format("http://{0}:{1}/api/v1.0/control/events/channels", mIPAddress, mIPPort);
                 if (!mStreaming)
                 {
@@ -594,7 +594,7 @@ namespace JalviVik
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Sender-Id", mSenderID));
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mPostClientRequest.KeepAlive = false;
-                mPostClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
+                mPostClientRequest.ContentSource = ContentSource.ContentString;
                 mPostClientRequest.ContentString = string.Format("{{\"{0}\": \"{1}\"}}", aBody, aValue);
             }
 
@@ -634,7 +634,7 @@ namespace JalviVik
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Sender-Id", mSenderID));
                 mPostClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mPostClientRequest.KeepAlive = false;
-                mPostClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
+                mPostClientRequest.ContentSource = ContentSource.ContentString;
                 mPostClientRequest.ContentString = string.Format("http://{0}:{1}/api/v1.0/control/channels/", mIPAddress, mIPPort);
             }
 
@@ -745,7 +745,7 @@ namespace JalviVik
                 mCelciusHttpClientRequest.RequestType = RequestType.Get;
                 mCelciusHttpClientRequest.Header.AddHeader(new HttpHeader("Accept", "text/event-stream"));
                 mCelciusHttpClientRequest.KeepAlive = true;
-                mCelciusHttpClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentStream;
+                mCelciusHttpClientRequest.ContentSource = ContentSource.ContentStream;
                 mCelciusHttpClientRequest.ContentString = string.Format("http://{0}:{1}/api/v1.0/control/events/state", mIPAddress, mIPPort);
                 mCelciusHttpClient.TimeoutEnabled = true;
                 mCelciusHttpClient.KeepAlive = false;
@@ -864,7 +864,7 @@ namespace JalviVik
                 mFahrenheitHttpClientRequest.RequestType = RequestType.Get;
                 mFahrenheitHttpClientRequest.Header.AddHeader(new HttpHeader("Accept", "text/event-stream"));
                 mFahrenheitHttpClientRequest.KeepAlive = true;
-                mFahrenheitHttpClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentStream;
+                mFahrenheitHttpClientRequest.ContentSource = ContentSource.ContentStream;
                 mFahrenheitHttpClientRequest.ContentString = string.Format("http://{0}:{1}/api/v1.0/control/events/state/internal_temperature/fahrenheit", mIPAddress, mIPPort);
                 mFahrenheitHttpClient.TimeoutEnabled = true;
                 mFahrenheitHttpClient.KeepAlive = false;
@@ -919,7 +919,7 @@ namespace JalviVik
                 mCelciusGetClientRequest.Header.AddHeader(new HttpHeader("Sender-Id", mSenderID));
                 mCelciusGetClientRequest.Header.AddHeader(new HttpHeader("Accept", "*/*"));
                 mCelciusGetClientRequest.KeepAlive = false;
-                mCelciusGetClientRequest.ContentSource = Crestron.SimplSharp.Net.Http.ContentSource.ContentString;
+                mCelciusGetClientRequest.ContentSource = ContentSource.ContentString;
                 mCelciusGetClientRequest.ContentString = string.Format("http://{0}:{1}/api/v1.0/control/state/internal_temperature", mIPAddress, mIPPort);
             }
 
