@@ -287,7 +287,7 @@ namespace JalviVik
         /// <param name="aJson">@HttpClientResponse to extract Data from</param>
         public void DeserializeJson(string aJson)
         {
-            Json_All_List PrimeRoot = JsonConvert.DeserializeObject<Json_All_List>(aJson);
+            JsonConvert.DeserializeObject<Json_All_List>(aJson);
         }
         /// <summary>
         /// Method to process incoming Events from the device
@@ -394,7 +394,7 @@ namespace JalviVik
 
                     if (aEventType.Contains("media/1/5"))
                     {
-                        MediaMessage(Convert.ToString(rootJsonForScenes.state.value), 5);
+                        MediaMessage(rootJsonForScenes.state.value, 5);
                     }
 
                     if (aEventType.Contains("media/1/6"))
