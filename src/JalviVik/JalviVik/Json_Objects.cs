@@ -51,11 +51,11 @@ namespace JalviVik
 
     public class Json_State
     {
-        private String cel;
-        public String value { get { return cel; } set { cel = value; } }
+        private String val;
+        public String value { get { return val; } set { val = value; } }
 
-        private String far;
-        public string on { get { return far; } set { far = value; } }
+        private String onState;
+        public string on { get { return onState; } set { onState = value; } }
 
         private String act;
         public string action { get { return act; } set { act = value; } }
@@ -63,8 +63,8 @@ namespace JalviVik
 
     public class Json_StateDouble
     {
-        private Double cel;
-        public Double value { get { return cel; } set { cel = value; } }
+        private Double val;
+        public Double value { get { return val; } set { val = value; } }
     }
 
     public class Json_RootObject

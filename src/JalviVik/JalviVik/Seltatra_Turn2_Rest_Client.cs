@@ -302,7 +302,7 @@ namespace JalviVik
             {
                 if (aEventType.Contains("light_scenes"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("light_scenes/1/1/") && aData.Contains("increment"))
                     {
@@ -314,50 +314,50 @@ namespace JalviVik
                     }
                     else
                     {
-                        LightSceneMessage(rootJsonForScenes.state.on, Convert.ToUInt16(rootJsonForScenes.state.value));
+                        LightSceneMessage(rootJson.state.on, Convert.ToUInt16(rootJson.state.value));
                     }
                 }
                 else if (aEventType.Contains("source"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("source/1/1"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 1);
+                        SourceMessage(rootJson.state.value, 1);
                     }
                     if (aEventType.Contains("source/1/2"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 2);
+                        SourceMessage(rootJson.state.value, 2);
                     }
                     if (aEventType.Contains("source/1/3"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 3);
+                        SourceMessage(rootJson.state.value, 3);
                     }
                     if (aEventType.Contains("source/1/4"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 4);
+                        SourceMessage(rootJson.state.value, 4);
                     }
                     if (aEventType.Contains("source/1/5"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 5);
+                        SourceMessage(rootJson.state.value, 5);
                     }
                     if (aEventType.Contains("source/1/6"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 6);
+                        SourceMessage(rootJson.state.value, 6);
                     }
                     if (aEventType.Contains("source/1/7"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 7);
+                        SourceMessage(rootJson.state.value, 7);
                     }
                     if (aEventType.Contains("source/1/8"))
                     {
-                        SourceMessage(rootJsonForScenes.state.value, 8);
+                        SourceMessage(rootJson.state.value, 8);
                     }
                 }
 
                 else if (aEventType.Contains("shade_scenes"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("shade_scenes/1/1/") && aData.Contains("increment"))
                     {
@@ -369,100 +369,100 @@ namespace JalviVik
                     }
                     else
                     {
-                        ShadeSceneMessage(rootJsonForScenes.state.on, Convert.ToUInt16(rootJsonForScenes.state.value));
+                        ShadeSceneMessage(rootJson.state.on, Convert.ToUInt16(rootJson.state.value));
                     }
                 }
 
                 else if (aEventType.Contains("media"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("media/1/1"))
                     {
-                        VolumeMessage(Convert.ToUInt16(rootJsonForScenes.state.value));
+                        VolumeMessage(Convert.ToUInt16(rootJson.state.value));
                     }
 
                     if (aEventType.Contains("media/1/2") && aData.Contains("\"play_action\":\"1\""))
                     {
-                        MediaMessage(rootJsonForScenes.state.value, 2);
+                        MediaMessage(rootJson.state.value, 2);
                     }
 
                     if (aEventType.Contains("media/1/2") && aData.Contains("\"pause_action\":\"1\""))
                     {
-                        MediaMessage(rootJsonForScenes.state.value, 3);
+                        MediaMessage(rootJson.state.value, 3);
                     }
 
                     if (aEventType.Contains("media/1/5"))
                     {
-                        MediaMessage(rootJsonForScenes.state.value, 5);
+                        MediaMessage(rootJson.state.value, 5);
                     }
 
                     if (aEventType.Contains("media/1/6"))
                     {
-                        MediaMessage(rootJsonForScenes.state.value, 6);
+                        MediaMessage(rootJson.state.value, 6);
                     }
                 }
 
                 else if (aEventType.Contains("light"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("light/1"))
                     {
-                        LightMessage(1, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        LightMessage(1, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
 
                     }
                     if (aEventType.Contains("light/2"))
                     {
-                        LightMessage(2, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        LightMessage(2, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
 
                     }
                     if (aEventType.Contains("light/3"))
                     {
-                        LightMessage(3, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        LightMessage(3, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
 
                     }
                     if (aEventType.Contains("light/4"))
                     {
-                        LightMessage(4, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        LightMessage(4, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
 
                     }
                     if (aEventType.Contains("light/5"))
                     {
-                        LightMessage(5, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        LightMessage(5, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
 
                     }
                 }
 
                 else if (aEventType.Contains("shade"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("shade/1"))
                     {
-                        ShadeMessage(1, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        ShadeMessage(1, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
                     }
                     if (aEventType.Contains("shade/2"))
                     {
-                        ShadeMessage(2, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        ShadeMessage(2, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
                     }
                     if (aEventType.Contains("shade/3"))
                     {
-                        ShadeMessage(3, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        ShadeMessage(3, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
                     }
                     if (aEventType.Contains("shade/4"))
                     {
-                        ShadeMessage(4, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        ShadeMessage(4, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
                     }
                     if (aEventType.Contains("shade/5"))
                     {
-                        ShadeMessage(5, Convert.ToUInt16(rootJsonForScenes.state.value), rootJsonForScenes.state.on);
+                        ShadeMessage(5, Convert.ToUInt16(rootJson.state.value), rootJson.state.on);
                     }
                 }
 
                 else if (aEventType.Contains("fan"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("fan/1/1/") && aData.Contains("increment"))
                     {
@@ -474,13 +474,13 @@ namespace JalviVik
                     }
                     else
                     {
-                        FanMessage(rootJsonForScenes.state.on, Convert.ToUInt16(rootJsonForScenes.state.value));
+                        FanMessage(rootJson.state.on, Convert.ToUInt16(rootJson.state.value));
                     }
                 }
 
                 else if (aEventType.Contains("modes"))
                 {
-                    Json_RootObject rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObject rootJson = JsonConvert.DeserializeObject<Json_RootObject>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("modes/1/1/") && aData.Contains("increment"))
                     {
@@ -493,13 +493,13 @@ namespace JalviVik
 
                     else
                     {
-                        ModesMessage(rootJsonForScenes.state.on, Convert.ToUInt16(rootJsonForScenes.state.value));
+                        ModesMessage(rootJson.state.on, Convert.ToUInt16(rootJson.state.value));
                     }
                 }
 
                 else if (aEventType.Contains("temperature"))
                 {
-                    Json_RootObjectDouble rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObjectDouble>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObjectDouble rootJson = JsonConvert.DeserializeObject<Json_RootObjectDouble>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("temperature/1/1/") && aData.Contains("increment"))
                     {
@@ -513,19 +513,19 @@ namespace JalviVik
                     {
                         if (aEventType.Contains("temperature/1/1"))
                         {
-                            SetpointMessage(Convert.ToString(rootJsonForScenes.state.value), (ushort)(rootJsonForScenes.state.value * 10));
+                            SetpointMessage(Convert.ToString(rootJson.state.value), (ushort)(rootJson.state.value * 10));
                         }
 
                         else if (aEventType.Contains("temperature/1/2"))
                         {
-                            TemperatureMessage(Convert.ToString(rootJsonForScenes.state.value), (ushort)(rootJsonForScenes.state.value * 10));
+                            TemperatureMessage(Convert.ToString(rootJson.state.value), (ushort)(rootJson.state.value * 10));
                         }
                     }
                 }
 
                 else if (aEventType.Contains("humidity"))
                 {
-                    Json_RootObjectDouble rootJsonForScenes = JsonConvert.DeserializeObject<Json_RootObjectDouble>(aData.Substring(aData.IndexOf(':') + 2));
+                    Json_RootObjectDouble rootJson = JsonConvert.DeserializeObject<Json_RootObjectDouble>(aData.Substring(aData.IndexOf(':') + 2));
 
                     if (aEventType.Contains("humidity/1/1/") && aData.Contains("increment"))
                     {
@@ -539,7 +539,7 @@ namespace JalviVik
                     {
                         if (aEventType.Contains("humidity/1/1"))
                         {
-                            HumidityMessage(Convert.ToString(rootJsonForScenes.state.value), (ushort)(rootJsonForScenes.state.value * 10));
+                            HumidityMessage(Convert.ToString(rootJson.state.value), (ushort)(rootJson.state.value * 10));
                         }
                     }
                 }
