@@ -775,8 +775,8 @@ namespace JalviVik
             {
                 try
                 {
-                    string sTemp1 = aData.Substring(aData.IndexOf(":") + 2);
-                    CelciusMessage(sTemp1, (ushort)(Convert.ToDouble(sTemp1) * 10));
+                    string sTemperature = aData.Substring(aData.IndexOf(":") + 2);
+                    CelciusMessage(sTemperature, (ushort)(Convert.ToDouble(sTemperature) * 10));
                 }
                 catch
                 {
@@ -890,8 +890,8 @@ namespace JalviVik
 
             try
             {
-                string sTemp1 = aData.Substring(aData.IndexOf(":") + 2);
-                FahrenheitMessage(sTemp1, (ushort)(Convert.ToDouble(sTemp1) * 10));
+                string sTemperature = aData.Substring(aData.IndexOf(":") + 2);
+                FahrenheitMessage(sTemperature, (ushort)(Convert.ToDouble(sTemperature) * 10));
             }
             catch
             {
